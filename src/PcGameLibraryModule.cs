@@ -306,7 +306,7 @@ public sealed class PcGameLibraryModule :
             accountScope,
             _pcGameLibraryModuleState!.SplitControl(
                 s => s.PcGameLibraries[pcGameLibraryId],
-                (container, _) => _scopeMap.TryRemove(pcGameLibraryId, out _)
+                (container, _) => _scopeMap.TryRemove(pcGameLibraryId, out var _)
             )
         );
 

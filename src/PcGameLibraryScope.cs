@@ -19,6 +19,7 @@ using PcGameType = Google.Play.Games.Service.PcGameLibrary.Api.PcGameState.Types
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl
 {
+    using PcGameLibraryState = Google.Play.Games.Service.PcGameLibrary.Api.PcGameLibraryState;
     /// <summary>
     /// Scopes that the collection of games installed on this machine. New game proxies are created when they are installed,
     /// and they are removed and released when they are uninstalled.
@@ -73,6 +74,33 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         {
             return new PcGameLibraryScope(pcGameScopeFactory, gatewayClientModule, delayer,
                 phenotypeModule, pcGameLibraryId, accountScope, pcGameLibraryState);
+        }
+
+        /// <summary>
+        /// Hand-written factory that fills the injected dependencies and forwards the per-call
+        /// arguments to the constructor.
+        /// </summary>
+        public class Factory : IPcGameLibraryScope.IFactory
+        {
+            private readonly IPcGameProxyScope.IFactory _pcGameProxyScopeFactory;
+            private readonly IGatewayClientModule _gatewayClientModule;
+            private readonly IDelayer _delayer;
+            private readonly IPhenotypeModule _phenotypeModule;
+
+            public Factory(IPcGameProxyScope.IFactory pcGameProxyScopeFactory,
+                IGatewayClientModule gatewayClientModule, IDelayer delayer, IPhenotypeModule phenotypeModule)
+            {
+                _pcGameProxyScopeFactory = pcGameProxyScopeFactory;
+                _gatewayClientModule = gatewayClientModule;
+                _delayer = delayer;
+                _phenotypeModule = phenotypeModule;
+            }
+
+            public IPcGameLibraryScope Create(PcGameLibraryId pcGameLibraryId,
+                Scoped<IAccountController> accountScope,
+                MutableProtoObservable<PcGameLibraryState> pcGameLibraryState) =>
+                new PcGameLibraryScope(_pcGameProxyScopeFactory, _gatewayClientModule, _delayer,
+                    _phenotypeModule, pcGameLibraryId, accountScope, pcGameLibraryState);
         }
 
         /// <summary>

@@ -790,12 +790,6 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                 case PcGameState.PcOperationSessionOneofCase.None:
                     state.ClearPcOperationSession();
                     break;
-                // The update session is copied above on every change, so the oneof is left as it
-                // was.
-                case PcGameState.PcOperationSessionOneofCase.UpdateSession:
-                    // We don't set pc_operation_session here, as it only reflects the non-update
-                    // stuff.
-                    break;
             }
         }
 

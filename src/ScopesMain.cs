@@ -14,6 +14,7 @@ using Utils;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl
 {
+    using PcGameLibraryState = Google.Play.Games.Service.PcGameLibrary.Api.PcGameLibraryState;
     /// <summary>
     /// Scope for one game library, bound to an account scope; it also hosts child scopes.
     /// </summary>

@@ -404,7 +404,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             Int64 downloadSize, string version, Boolean isPatch)
         {
             var downloadStep = _downloadStepFactory.Create(_executor, _pcGameState,
-                downloadUrl, _packageName, downloadSize, version, isPatch: isPatch);
+                downloadUrl, downloadSize, version, updating: true);
             
             PpmStepStatus downloadStatus;
             Int32 attemptCount = 0;

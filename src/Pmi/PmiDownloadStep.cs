@@ -177,7 +177,7 @@ public sealed class PmiDownloadStep
         _log.Info($"download finished with status {status}");
         // Durations are read back from the observed state because they were last written by the
         // progress callback, not tracked locally.
-        if (status == PpmStepStatus.Completed)
+        if (status == PpmStepStatus.Success)
         {
             var state2 = _pcGameState.GetCurrentState();
             var session = _updating

@@ -1,6 +1,5 @@
 using System;
 using Google.Hpe.Scoping;
-using Google.Hpe.Scoping.ScopeHost;
 using Google.Hpe.Service.Accounts;
 using Google.Hpe.Service.V1;
 using Google.Hpe.Utils;
@@ -28,7 +27,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
   /// Scope that drives one PMI game's install, pause, cancel, update, launch, stop and uninstall
   /// through the PPM step executors, keeping the shared PcGameState current and recording events.
   /// </summary>
-  public sealed class PmiGameControllerScope : Scope, IPmiGameControllerScope
+  public sealed class PmiGameControllerScope : Scope, IPmiGameControllerScope, IPcGameController
   {
     public class Factory : IPmiGameControllerScope.IFactory
     {

@@ -175,9 +175,60 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             // so failed attempts still add their time.
             IncrementOperationDurations();
 
-            // Only the step status goes to the caller; the completion state in Item2 is logged but
-            // not returned.
+            // Only the step status goes to the caller; the completion state in Item2 is recorded in
+            // the session as Finished.
+            if (result.Item1 == PpmStepStatus.Success && result.Item2 != null)
+            {
+                RecordInstalledFiles(result.Item2);
+            }
+
             return result.Item1;
+
+            // The finished session carries what finalize and launch read, and the state takes the
+            // installed version, so the next update compares and patches against it. An update
+            // keeps Installed (finalize does not run again), so its launch paths are replaced here,
+            // or the not yet finalized install session's properties are.
+            void RecordInstalledFiles(InstallFilesStatusState installed)
+            {
+                using (_pcGameState.Mutate(out var state))
+                {
+                    var finished = new PcGameInstallSession.Types.Finished
+                    {
+                        Status = PcGameInstallSession.Types.Finished.Types.Status.Success,
+                        PackageProperties = new()
+                        {
+                            LauncherPath = installed.LauncherPath,
+                            InstallationRootPath = installed.InstallationRootPath,
+                            WpkManifestPath = installed.WpkManifestPath,
+                            WpkManifestSignaturePath = installed.WpkManifestSignaturePath,
+                            Arguments = { installed.Arguments },
+                            ElevationRequiredForFinalize = installed.FinalizeStatus == InstallFilesStatusState.Types.FinalizeStatus.ElevationRequired,
+                        }
+                    };
+                    var session = GetActiveInstallSession(state);
+                    if (session != null)
+                    {
+                        session.Finished = finished;
+                    }
+
+                    state.VersionName = _pmiInfo.VersionName ?? "";
+                    state.VersionCode = _pmiInfo.VersionCode;
+                    state.RepresentativeHash = _pmiInfo.RepresentativeHash ?? "";
+                    if (_updating && state.Installed != null)
+                    {
+                        state.Installed.LauncherPath = installed.LauncherPath;
+                        state.Installed.InstallationRootPath = installed.InstallationRootPath;
+                        state.Installed.WpkManifestPath = installed.WpkManifestPath;
+                        state.Installed.WpkManifestSignaturePath = installed.WpkManifestSignaturePath;
+                        state.Installed.Arguments.Clear();
+                        state.Installed.Arguments.Add(installed.Arguments);
+                    }
+                    else if (_updating && state.InstallSession?.Finished != null)
+                    {
+                        state.InstallSession.Finished = finished.Clone();
+                    }
+                }
+            }
 
             PcGameInstallSession GetActiveInstallSession(Google.Play.Games.Service.PcGameLibrary.Api.PcGameState state)
             {

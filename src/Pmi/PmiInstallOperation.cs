@@ -7,7 +7,6 @@ using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.Impl.Ppm;
 using Google.Play.Games.Logging;
 using Google.Play.Games.Metrics;
-using Google.Play.Games.Service.GatewayClient.Api.WpkDeliveryInfo;
 using System.Runtime.CompilerServices;
 using System.Net.Http;
 using Google.Hpe.Utils.Timing;
@@ -73,8 +72,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             var downloadStep = _downloadStepFactory.Create(
                 _executor,
                 _pcGameState,
-                _pmiInfo,
-                _gameMetadata);
+                _pmiInfo.FullDownloadInfo.DownloadUrl.AbsoluteUri, _pmiInfo.FullDownloadInfo.Size,
+                _pmiInfo.VersionName, updating: false);
 
             var installFilesStep = _installFilesStepFactory.Create(
                 _executor,
@@ -84,19 +83,19 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 updating: false,
                 _enableIntegrityCheck);
 
-            // Cleanup only receives the game state and does not use the executor.
+            // Cleanup runs its command through the same executor.
             var cleanupStep = _cleanupStepFactory.Create(
-                _pcGameState);
+                _executor, _pcGameState);
             // State in pcGameState must reflect the install in progress, separate from any
             // installed state from prior install or update. UI will take cues from this state.
             this.SetPcGameStatePending();
 
-            var downloadResult = await downloadStep.ExecuteAsync();
-            // Only an abort or a command error stops the install; any other status falls through
-            // to the next step.
-            if (downloadResult == PpmStepStatus.AbortedDueToProcessExit ||
-                downloadResult == PpmStepStatus.PpmCommandError)
+            var (downloadResult, _) = await downloadStep.ExecuteAsync();
+            // Any status other than Success stops the install and invalidates the scope (a pause,
+            // cancel or shutdown has already invalidated it, and its reason stays).
+            if (downloadResult != PpmStepStatus.Success)
             {
+                _invalidateCallback(new PcGameInstallationFailedReason());
                 return false;
             }
             _log.Info($"download files state complete, resetting state for install files since they are sequential steps of the install command", logItems:
@@ -109,9 +108,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             ResetPcGameStateForResumption();
 
             var installFilesResult = await installFilesStep.ExecuteAsync();
-            if (installFilesResult == PpmStepStatus.AbortedDueToProcessExit ||
-                installFilesResult == PpmStepStatus.PpmCommandError)
+            if (installFilesResult != PpmStepStatus.Success)
             {
+                _invalidateCallback(new PcGameInstallationFailedReason());
                 return false;
             }
             _log.Info($"install files state complete", logItems:
@@ -120,9 +119,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             ]);
 
             var cleanupResult = await cleanupStep.ExecuteAsync();
-            // A cleanup command error still counts as success; only an abort returns false.
-            if (cleanupResult == PpmStepStatus.AbortedDueToProcessExit)
+            // The cleanup step ignores the command's status; it returns false only on an exception.
+            if (!cleanupResult)
             {
+                _invalidateCallback(new PcGameInstallationFailedReason());
                 return false;
             }
             // For install we don't have to do anything different if the cleanup fails since it will still be in the right state.

@@ -171,15 +171,14 @@ public sealed class PmiUpdateOperation : IPmiOperation<bool>
             return false;
         }
 
-        // A fresh download is always required here, so a partial download from a previous attempt
-        // is not reused by this step.
+        // The download reports into the update session (updating: true).
         var (downloadStatus, _) = await _downloadStepFactory.Create(
             _executor,
             _pcGameState,
             info.FullDownloadInfo.DownloadUrl.AbsoluteUri,
             info.FullDownloadInfo.Size,
             info.VersionName,
-            requiresFreshDownload: true
+            updating: true
             ).ExecuteAsync();
 
         // Failure and Canceled both end the update and clear the session; Canceled additionally

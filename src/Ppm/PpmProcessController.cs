@@ -160,7 +160,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
         {
             // Only Download commands have a download mode. Every other command, and any download
             // whose state has not yet been reported, gives None.
-            if (_currentRequest.PpmCommandCase == PpmCommandRequest.PpmCommandOneofCase.Download)
+            if (_currentRequest.PpmCommandCase == PpmCommandRequest.PpmCommandOneofCase.PpmDownloadCommand)
             {
                 if (PpmProcessState.TryGetCurrentState(out var currentState))
                 {
@@ -336,22 +336,22 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
                     PpmCommandReceiptHandler(request, responder));
             switch (ppmCommandRequest.PpmCommandCase)
             {
-                case PpmCommandRequest.PpmCommandOneofCase.Download:
+                case PpmCommandRequest.PpmCommandOneofCase.PpmDownloadCommand:
                     _ipcManager.RegisterRequestHandler(IpcMethods.DownloadStatusStateMethod, 
                         (DownloadStatusState request, Responder<EmptyResponse, PackageManagerDatagram> responder) => 
                             StateHandler(request, responder));
                     break;
-                case PpmCommandRequest.PpmCommandOneofCase.InstallFiles:
+                case PpmCommandRequest.PpmCommandOneofCase.PpmInstallFilesCommand:
                     _ipcManager.RegisterRequestHandler(IpcMethods.InstallFilesStatusStateMethod, 
                         (InstallFilesStatusState request, Responder<EmptyResponse, PackageManagerDatagram> responder) =>
                             StateHandler(request, responder));
                     break;
-                case PpmCommandRequest.PpmCommandOneofCase.Finalize:
+                case PpmCommandRequest.PpmCommandOneofCase.PpmFinalizeInstallationCommand:
                     _ipcManager.RegisterRequestHandler(IpcMethods.FinalizeStatusStateMethod,
                         (FinalizeStatusState request, Responder<EmptyResponse, PackageManagerDatagram> responder) =>
                             StateHandler(request, responder));
                     break;
-                case PpmCommandRequest.PpmCommandOneofCase.Uninstall:
+                case PpmCommandRequest.PpmCommandOneofCase.PpmUninstallCommand:
                     _ipcManager.RegisterRequestHandler(IpcMethods.UninstallStatusStateMethod,
                         (UninstallStatusState request, Responder<EmptyResponse, PackageManagerDatagram> responder) =>
                             StateHandler(request, responder));

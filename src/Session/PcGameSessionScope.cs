@@ -20,6 +20,7 @@ using Google.Play.Games.Logging;
 using SimpleExecutableProcessWrapper = Google.Play.Games.Service.Util.Processes.SimpleExecutableProcessWrapper;
 using PcGameStoppedReason = Google.Play.Games.Service.PcGameLibrary.Api.Stopped.Types.PcGameStoppedReason;
 using BssStartPcGameReportedFailureReason = Google.Hpe.Service.AppSession.LaunchPcGameFailureReasonWrapper;
+using _ = Google.Hpe.Utils.Require;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
 {
@@ -331,7 +332,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                                 : (long)LaunchPcGameMaterialExitDescriptorWrapper.Types.LaunchPcGameMaterialExitDescriptor
                                     .ProcessExited,
                             metricValue: _gameDurationStopwatch.ElapsedMilliseconds,
-                            _recordDetails with
+                            new RecordDetails(_recordDetails)
                             {
                                 PcGameExitDetails = new PcGameExitDetails
                                 {

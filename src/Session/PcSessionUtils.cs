@@ -26,6 +26,16 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
         public const int Win32ErrorAppControlBlock = 0x11C7;
 
         /// <summary>
+        /// Descriptors of a PMI launch refused before the session module is reached.
+        /// </summary>
+        internal enum LaunchGameFailure
+        {
+            InstallNotCompleteFailure = 1,
+            UpdateNotCompleteFailure = 2,
+            FinalizeFailure = 3
+        }
+
+        /// <summary>
         /// The same guid becomes GameSessionId, so each launch attempt's metrics can be joined by
         /// it; callers must pass one guid per attempt.
         /// </summary>
