@@ -276,7 +276,7 @@ public sealed class PcGameLibraryModule :
         }
 
         using var mutation = _pcGameLibraryModuleState!.Mutate(out var state);
-        var unusedLibraryStateCount = state.PcGameLibraries.Count;
+        var unusedLibraryStateCount = state.PcGameLibraries.Keys.Count(id => !_scopeMap.ContainsKey(id));
 
         // With no library states there is nothing to clear, so the commit is skipped.
         if (unusedLibraryStateCount == 0)
@@ -287,9 +287,11 @@ public sealed class PcGameLibraryModule :
         else
         {
             _log.Warn($"cleaning up {unusedLibraryStateCount} unlinked PcGameLibrary states");
-            // This clears every library state present when cleanup runs, not only ones without a
-            // scope.
-            state.PcGameLibraries.Clear();
+            // Only the states that no recreated library uses are cleared.
+            foreach (var id in state.PcGameLibraries.Keys.Where(id => !_scopeMap.ContainsKey(id)).ToList())
+            {
+                state.PcGameLibraries.Remove(id);
+            }
         }
     }
 

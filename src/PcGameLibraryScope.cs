@@ -257,6 +257,17 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         /// </summary>
         Task IPcGameLibraryController.ResumeInstallAsync(string packageName)
         {
+            // A pause ends the game's scope and keeps its state, so the scope is added again.
+            using (Lock.On(_pcGameLibraryState.SyncRoot))
+            {
+                if (!_scopeMap.ContainsKey(packageName)
+                    && _pcGameLibraryState.GetCurrentState().PcGames.TryGetValue(packageName, out var pausedState)
+                    && pausedState.IsPaused)
+                {
+                    AddPcGameScope(packageName, pausedState.PcGameType);
+                }
+            }
+
             if (!_scopeMap.TryGetValue(packageName, out IAdopted<IPcGameProxyScope>? pcGameProxyScope))
             {
                 _log.Warn($"no game scope found to honor resume request for package: {packageName}");

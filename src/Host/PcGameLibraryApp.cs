@@ -239,11 +239,11 @@ public sealed class PcGameLibraryApp : Module<Visible>
                     });
                     break;
                 case "resume":
-                    await WithLibraryAsync(async library =>
+                    InBackground(WithLibraryAsync(async library =>
                     {
                         await library.ResumeInstallAsync(arg);
                         return "resume done";
-                    });
+                    }));
                     break;
                 case "cancel":
                     await WithLibraryAsync(async library =>

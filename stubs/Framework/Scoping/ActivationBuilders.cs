@@ -58,7 +58,15 @@ namespace Google.Hpe.Scoping
         internal static BuiltScopedEntity<T> Entity<T>(Lifetime owner, string? name)
         {
             var entity = new BuiltScopedEntity<T>(name ?? $"{owner.Name}/{typeof(T).Name}");
-            Action remove = owner.AddDependent(entity.InvalidateCore);
+            // A value provided by a scope is invalidated with it, and finishes once the scope's handlers have.
+            Action remove = owner.AddDependent(reason =>
+            {
+                if (entity.Life.TryInvalidate(reason) != null)
+                {
+                    _ = owner.Done.ContinueWith(_ => entity.Life.Complete(), TaskScheduler.Default);
+                }
+                return Task.CompletedTask;
+            });
             entity.Life.AddDependent(_ =>
             {
                 remove();
@@ -142,7 +150,7 @@ namespace Google.Hpe.Scoping
         /// </summary>
         public async Task<TResult> BlockingReturn<TResult>(Func<TSource, TResult> func)
         {
-            TSource value = await _source.GetValueAsync().ConfigureAwait(false);
+            TSource value = await ValueAsync().ConfigureAwait(false);
             _source.Life.Token.ThrowIfCancellationRequested();
             return func(value);
         }
@@ -153,10 +161,24 @@ namespace Google.Hpe.Scoping
         /// </summary>
         public async Task<TResult> AsyncReturn<TResult>(Func<TSource, CancellationToken, Task<TResult>> func)
         {
-            TSource value = await _source.GetValueAsync().ConfigureAwait(false);
+            TSource value = await ValueAsync().ConfigureAwait(false);
             CancellationToken token = _source.Life.Token;
             token.ThrowIfCancellationRequested();
             return await func(value, token).WaitAsync(token).ConfigureAwait(false);
+        }
+
+        /// <summary>The source's value; if it is invalidated first, fails once it has finished invalidating.</summary>
+        private async Task<TSource> ValueAsync()
+        {
+            try
+            {
+                return await _source.GetValueAsync().ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                await _source.WaitForInvalidationAsync().ConfigureAwait(false);
+                throw;
+            }
         }
 
         private BuiltScopedEntity<TResult> Provide<TResult>(Action<TSource, BuiltScopedEntity<TResult>> provide)
