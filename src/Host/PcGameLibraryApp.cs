@@ -141,6 +141,11 @@ public sealed class PcGameLibraryApp : Module<Visible>
             foreach (var (email, id) in _libraryIds.Where(entry => _accounts.Emails.Contains(entry.Key)))
             {
                 var library = controller.RecreatePcGameLibraryScope(id, _accounts.GetAccountScope(email));
+                if (library.IsInvalidated)
+                {
+                    _out.WriteLine($"library {id} not restored for {email}");
+                    continue;
+                }
                 _libraries[email] = library;
                 _currentEmail ??= email;
                 _out.WriteLine($"library {id} restored for {email}");
@@ -165,13 +170,16 @@ public sealed class PcGameLibraryApp : Module<Visible>
 
         async Task PrintEachAsync(IAsyncEnumerable<string> lines)
         {
+            var shown = new HashSet<string>();
             try
             {
                 await foreach (var text in lines)
                 {
+                    var keys = new HashSet<string>();
                     foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
                     {
                         var key = line.Split(':')[0];
+                        keys.Add(key);
                         lock (printed)
                         {
                             if (printed.GetValueOrDefault(key) == line)
@@ -182,6 +190,15 @@ public sealed class PcGameLibraryApp : Module<Visible>
                         }
                         _out.WriteLine(line);
                     }
+                    foreach (var key in shown.Except(keys))
+                    {
+                        lock (printed)
+                        {
+                            printed.Remove(key);
+                        }
+                        _out.WriteLine($"{key}: gone");
+                    }
+                    shown = keys;
                 }
             }
             catch (OperationCanceledException)
@@ -326,6 +343,10 @@ public sealed class PcGameLibraryApp : Module<Visible>
         catch (OperationCanceledException)
         {
             _out.WriteLine($"{name}: refused ({target.FindInvalidationReason()?.ToString() ?? "not available"})");
+        }
+        catch (Exception e)
+        {
+            _out.WriteLine($"{name}: failed: {e.GetType().Name}: {e.Message}");
         }
     }
 
