@@ -60,6 +60,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
         private Scoped<IPcGameController>? _systemPcGameControllerScope;
 
         private IPcGameController? _devicePcGameController;
+        private IAsyncObservable<PcGameState>? _observedDeviceState;
 
         [AutoFactory(ReturnType = typeof(IPcGameProxyScope), FactoryBaseType = typeof(IPcGameProxyScope.IFactory))]
         private PcGameProxyScope
@@ -757,6 +758,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
 
         private async Task ObserveDevicePcGameStateAsync(IAsyncObservable<PcGameState> observable)
         {
+            _observedDeviceState = observable;
             await foreach (var state in observable.AllChangesOfAsync(s => s, InvalidationToken))
             {
                 UpdatePcOperationSessionCase(state);
@@ -799,7 +801,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             state.GameMetadata = metadata;
         }
 
-        protected override Task OnInvalidatedAsync(Task dependentInvalidationTask)
+        protected override async Task OnInvalidatedAsync(Task dependentInvalidationTask)
         {
             var reason = FindInvalidationReason();
             if (reason is PcGameInstallationFailedReason)
@@ -815,10 +817,18 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             }
             else
             {
+                // The observer stops with this scope, so when the device scope went too (a pause),
+                // its final state is copied once its handlers have committed it.
+                if (_systemPcGameControllerScope is { IsInvalidated: true } device)
+                {
+                    await device.WaitForInvalidationAsync();
+                    if (_observedDeviceState?.TryGetCurrentState(out var final) == true)
+                    {
+                        UpdatePcOperationSessionCase(final);
+                    }
+                }
                 _pcGameState.ReturnControlToParent(ReturnControlMode.Preserve);
             }
-
-            return Task.CompletedTask;
         }
 
         async Task IPcGameProxyScopeTestInterface.ForTestsWaitForIdleAsync()

@@ -104,9 +104,13 @@ namespace Google.Hpe.Scoping
                         entity.ProvideCore(value);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!_owner.IsInvalidated)
                 {
+                    // A failure because the owner is going is left to the owner, which ends the value with it.
                     _ = entity.InvalidateCore(FailureReason(e, _owner));
+                }
+                catch (Exception)
+                {
                 }
             }));
         }
