@@ -41,7 +41,6 @@ public interface IPcGameLibraryController
 public interface IPcGameLibraryModule : IModule<Runnable>
 {
     Scoped<IPcGameLibraryModuleController> Controller { get; }
-    Task UninstallGameAsync(string packageName);
 }
 
 /// <summary>

@@ -14,6 +14,5 @@ public static class PpmStepStatusExtensions
 /// </summary>
 public enum UninstallPcGameFailure
 {
-    Unspecified = 0,
     UninstallErrorDialog_SessionRunning = 1
 }

@@ -30,7 +30,6 @@ public readonly record struct PrepareLaunchResult(LaunchGameResult LaunchGameRes
 /// </summary>
 public enum SessionTokenSource
 {
-    Unspecified = 0,
     Gread = 1,
     Intent = 2,
     PmiRegistry = 3,

@@ -61,13 +61,7 @@ namespace Google.Play.Games.Logging
 
         public void Error(string message, params string[] continuation) => Write("E", message, continuation, null);
 
-        public void Debug(string message, IEnumerable<string> logItems) => Write("D", message, [], logItems);
-
         public void Info(string message, IEnumerable<string> logItems) => Write("I", message, [], logItems);
-
-        public void Warn(string message, IEnumerable<string> logItems) => Write("W", message, [], logItems);
-
-        public void Error(string message, IEnumerable<string> logItems) => Write("E", message, [], logItems);
 
         private void Write(string level, string message, string[] continuation, IEnumerable<string>? logItems)
         {

@@ -5,8 +5,6 @@ namespace Google.Play.Games.Metrics
 {
     public enum BattlestarEventCode
     {
-        Unspecified = 0,
-
         BootResumeGameInstall = 1001,
         BootResumeGameInstallFailed = 1002,
         BootResumeGameUpdate = 1003,

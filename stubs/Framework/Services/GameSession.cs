@@ -17,8 +17,7 @@ namespace Google.Play.Games.Service.GoogleDesktopServices.GameSession
 
     public enum PrepareLaunchStatus
     {
-        Unspecified = 0,
-        Success,
+        Success = 1,
         AlreadyInSession,
         AsyncOperationTimeout,
         InvalidArgument,

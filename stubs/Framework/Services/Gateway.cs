@@ -65,8 +65,6 @@ namespace Google.Play.Games.Service.GatewayClient.Api
 
             public long Size { get; init; }
 
-            public PatchFormat Format { get; init; }
-
             public PatchIdentifier? PatchIdentifier { get; init; }
         }
     }
@@ -188,7 +186,6 @@ namespace Google.Play.Games.Service.GatewayClient.Api
                     {
                         DownloadUrl = Resolve(patch.Url),
                         Size = patch.Size,
-                        Format = format,
                         PatchIdentifier = new PatchIdentifier
                         {
                             BaseVersion = new VersionIdentifier { VersionCode = installed.VersionCode, RepresentativeHash = installed.RepresentativeHash },

@@ -120,8 +120,7 @@ namespace Google.Play.Games.Service.Recorder.API.MetricsAttribution
 {
     public enum FirstTimeMetric
     {
-        Unspecified = 0,
-        LaunchPcGame,
+        LaunchPcGame = 1,
         LaunchPcGameSucceeded,
         Launch,
         LaunchCommit
