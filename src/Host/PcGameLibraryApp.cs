@@ -16,7 +16,6 @@ using Google.Hpe.Utils.SystemNative;
 using Google.Hpe.Utils.Timing;
 using Google.Play.Games.DIUtils;
 using Google.Play.Games.Ipc;
-using Google.Play.Games.Logging;
 using Google.Play.Games.PackageManager.Exe.Ipc;
 using Google.Play.Games.Service.BattlestarEnvironment.API;
 using Google.Play.Games.Service.CrashUploader.Api;
@@ -45,7 +44,6 @@ namespace Google.Play.Games.Service.PcGameLibrary.Host;
 public sealed class PcGameLibraryApp : Module<Visible>
 {
     public const string LibrariesFileName = "libraries.json";
-    private static readonly Logger _log = Logger.ForEnclosingType();
 
     private readonly string _dataFolder;
     private readonly TextWriter _out;
