@@ -37,17 +37,15 @@ public sealed class PcGameGameWaypointPublisher : Module<Runnable>, IPcGameWaypo
         var request = BuildPublishInstallEventToWaypointRequest(packageName,
             Timestamp.FromDateTimeOffset(_clock.UtcNow));
 
-        await WhenActive(accountProvider).BlockingCall(accountController =>
+        await WhenActive(accountProvider).BlockingReturn(accountController =>
         {
             // The request is sent under the account's authenticated scope, not the bare account
             // controller.
-            WhenActive(accountController.GetAuthenticatedScope()).BlockingCall(authenticatedAccountController =>
+            return WhenActive(accountController.GetAuthenticatedScope()).BlockingReturn(authenticatedAccountController =>
             {
-                _gatewayClientModule.PublishPcEventToWaypointAsync(request, authenticatedAccountController, CancellationToken.None);
-                return;
-            });
-            return;
-        });
+                return _gatewayClientModule.PublishPcEventToWaypointAsync(request, authenticatedAccountController, CancellationToken.None);
+            }).Unwrap();
+        }).Unwrap();
     }
 
     /// <summary>

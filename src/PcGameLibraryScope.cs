@@ -385,8 +385,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                 }
                 catch (OperationCanceledException)
                 {
-                    // Cancellation here comes from InvalidationToken or is rethrown from the
-                    // fetch, so the library is going away and the loop ends.
+                    // Cancellation here comes from InvalidationToken, so the library is going
+                    // away and the loop ends.
                     break;
                 }
                 catch (Exception e)
@@ -452,10 +452,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                     return await _gatewayClientModule.GetDynastyGamesAsync(authController, linkedCts.Token);
                 });
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
             {
-                // Cancellation is rethrown so the loop can stop. Every other failure leaves
-                // `entitledGames` null.
+                // Only this library's own cancellation is rethrown, so the loop can stop. Every
+                // other failure, a cancelled fetch included, leaves `entitledGames` null.
                 throw;
             }
             catch (Exception e)
@@ -542,7 +542,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                 {
                     pcGameScope.Invalidate(SingletonReason<PcGameNotFoundReason>.Instance);
                     return pcGameScope.Scope.WaitForInvalidationAsync();
-                });
+                }).ToList();
             }
         }
 

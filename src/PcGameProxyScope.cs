@@ -429,8 +429,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
                 return InstallResult.GetWpkDeliveryInvalidDetails;
             }
 
-            // Only logs mismatches; the request is not changed, so the versions in ToPackage still
-            // come from the request.
+            // The delivery info's version replaces the request's, so ToPackage carries the version
+            // that is really installed.
             OverridePmiVersion(installRequest, pmiWpkDeliveryInfo);
 
             (_systemPcGameControllerScope, var systemState) =
@@ -846,11 +846,13 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             if (request.WpkVersionName != info.VersionName)
             {
                 _log.Warn($"overriding version for {request.PackageName} from {request.WpkVersionName}", $"to {info.VersionName}");
+                request.WpkVersionName = info.VersionName;
             }
 
             if (request.WpkVersionCode != info.VersionCode)
             {
                 _log.Warn($"overriding version for {request.PackageName} from {request.WpkVersionCode}", $"to {info.VersionCode}");
+                request.WpkVersionCode = info.VersionCode;
             }
         }
 

@@ -91,13 +91,16 @@ public sealed class FakeClock(bool blockDelays = false) : IClock
 
     public List<TimeSpan> Delays { get; } = new();
 
+    /// <summary>With blocking delays, how many of the first delays still end at once.</summary>
+    public int FreeDelays { get; set; }
+
     public Task Delay(TimeSpan delay, CancellationToken cancellationToken = default)
     {
         lock (Delays)
         {
             Delays.Add(delay);
+            return blockDelays && FreeDelays-- <= 0 ? Task.Delay(Timeout.Infinite, cancellationToken) : Task.CompletedTask;
         }
-        return blockDelays ? Task.Delay(Timeout.Infinite, cancellationToken) : Task.CompletedTask;
     }
 }
 
@@ -122,8 +125,13 @@ public sealed class FakeGateway : IGatewayClientModule
 {
     public ConcurrentQueue<(PublishPcEventToWaypointRequest Request, IAuthenticatedAccountController Account)> Published { get; } = new();
 
+    /// <summary>How many of the first entitlement fetches are cancelled (a timeout) instead of answered.</summary>
+    public int CancelledFetches { get; set; }
+
     public Task<List<DynastyGame>> GetDynastyGamesAsync(IAuthenticatedAccountController account, CancellationToken ct) =>
-        Task.FromResult(new List<DynastyGame>());
+        CancelledFetches-- > 0
+            ? Task.FromException<List<DynastyGame>>(new TaskCanceledException("timed out"))
+            : Task.FromResult(new List<DynastyGame>());
     public Task<WpkDeliveryInfo> GetWpkDeliveryInfoAsync(string packageName, IAuthenticatedAccountController account,
         WpkDeliveryParameters? parameters, CancellationToken ct) => throw new NotSupportedException();
     public Task<List<GameMetadata>> GetGameMetadataAsync(IEnumerable<string> packageNames,

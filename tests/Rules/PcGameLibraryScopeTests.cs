@@ -112,6 +112,20 @@ public sealed class PcGameLibraryScopeTests
     }
 
     [Fact]
+    public async Task Eviction_GoesOnAfterAFetchOfTheEntitledGamesIsCancelled()
+    {
+        _flags.Flags.AppLibraryFeature.EnablePmiProactiveEviction = true;
+        _gateway.CancelledFetches = 1;
+        _clock.FreeDelays = 1;
+        await StartAsync(Game("none"));
+        var game = _proxies.Created.Single();
+
+        await TestHost.Eventually(() => game.IsInvalidated, evicted => evicted);
+
+        Assert.IsType<PcGameUninstalledNotEntitledReason>(game.FindInvalidationReason());
+    }
+
+    [Fact]
     public async Task ResumeInstall_AddsTheGameScopeAgainWhenAPauseEndedIt()
     {
         var library = await StartAsync(Game("paused"));
