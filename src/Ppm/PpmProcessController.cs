@@ -77,7 +77,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
         /// <summary>
         /// Cancellation metrics are recorded before the process is told to exit. Every invalidation
         /// path goes through this method, whether the cause is a normal exit, a failure, a start
-        /// failure or a timeout.
+        /// failure or a timeout; only the ones that are not a process exit record a cancellation.
         /// </summary>
         protected override void OnInvalidated()
         {
@@ -260,7 +260,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
             _cmdStopwatch.Stop();
             var durationMs = _cmdStopwatch.ElapsedMilliseconds;
             var ppmRequest = _currentRequest;
-            if (ppmRequest != null)
+            // A process that exited, normally or with an error, has its own succeeded or failed
+            // event, so only the other invalidations count as a cancellation.
+            if (ppmRequest != null
+                && FindInvalidationReason() is not (PpmProcessNormalExitReason or PpmProcessExitErrorReason))
             {
                 _log.Info($"PPM command {ppmRequest.PpmCommandCase} cancelled after {durationMs}ms.");
                 var recordDetails = _ppmRecordDetailsProvider.GetCommandCancelledDetails(ppmRequest);

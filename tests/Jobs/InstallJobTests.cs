@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Google.Play.Games.Service.PcGameLibrary.Tests.Support;
 using Xunit;
@@ -19,7 +20,7 @@ public class InstallJobTests
         await f.Do("library a@t.com");
 
         await f.Do("install com.t.alpha");
-        await f.Next("com.t.alpha: Pending");
+        await f.Next("com.t.alpha: Pending, version 1.0 (1)");
         await f.Next("com.t.alpha: Downloading", "bytes");
         await f.Next("com.t.alpha: Installing");
         await f.Next("com.t.alpha: Finished Success, version 1.0 (1)");
@@ -34,5 +35,10 @@ public class InstallJobTests
         await f.Next("dialog: the game could not be installed");
         await f.Next("com.t.beta: gone");
         Assert.False(Directory.Exists(Path.Combine(f.Games, "com.t.beta")));
+        // The failed download and the cleanup that follows exited: neither counts as cancelled.
+        await AppFixture.Until(() => f.DataFile("events.log").Split('\n').Any(line => line.Contains("COMMAND_SUCCEEDED")
+            && line.Contains("PPM_COMMAND_TYPE_CLEANUP") && line.Contains("\"com.t.beta\"")), "cleanup after the failure");
+        Assert.Contains(f.DataFile("events.log").Split('\n'), line => line.Contains("COMMAND_FAILED") && line.Contains("com.t.beta"));
+        Assert.DoesNotContain(f.DataFile("events.log").Split('\n'), line => line.Contains("COMMAND_CANCELLED") && line.Contains("com.t.beta"));
     }
 }
