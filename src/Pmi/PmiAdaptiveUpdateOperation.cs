@@ -442,9 +442,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
 
         private Int32 GetDownloadRetryMaxCount(Boolean isPatch)
         {
-            // Reads the flag without a null check on PmiClientFeature, unlike the other flag reads
-            // in this class.
-            return isPatch ? _phenotypeFlagsController.Flags.PmiClientFeature.DeltaPatchDownloadRetryCount : 1;
+            // Without the PmiClientFeature flags the count is 0, so a patch download is tried once.
+            return isPatch ? _phenotypeFlagsController.Flags.PmiClientFeature?.DeltaPatchDownloadRetryCount ?? 0 : 1;
         }
 
         private Dictionary<Int32, HashSet> GetRetriableErrorsConfig()

@@ -462,7 +462,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       // operation.
       bool hadActiveSession = await IsSessionRunningAsync();
       IPmiOperation<bool> updateOperation =
-          _phenotypeFlagsController?.Flags.PmiClientFeature.EnableDeltaPatchUpdate == true ?
+          _phenotypeFlagsController?.Flags.PmiClientFeature?.EnableDeltaPatchUpdate == true ?
               _adaptiveUpdateOperationFactory.Create(
                   info,
                   gameMetadata,

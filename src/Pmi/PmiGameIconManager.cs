@@ -137,10 +137,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 }
 
                 // Download the image.
-                HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, $"{url}={RoundedIconUrlParameter}");
+                using HttpRequestMessage httpRequest = new HttpRequestMessage(HttpMethod.Get, $"{url}={RoundedIconUrlParameter}");
                 // ResponseContentRead buffers the whole body before returning, so the byte read
                 // below does not wait on the network again.
-                HttpResponseMessage httpResponse = await _httpDownloader.SendAsync(httpRequest, HttpCompletionOption.ResponseContentRead);
+                using HttpResponseMessage httpResponse = await _httpDownloader.SendAsync(httpRequest, HttpCompletionOption.ResponseContentRead);
                 // A non-success status throws here and is handled by the catch below, so no PNG is
                 // written for an error response.
                 httpResponse.EnsureSuccessStatusCode();

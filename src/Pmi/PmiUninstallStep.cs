@@ -119,8 +119,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             if (result.Item2 == null)
             {
                 _log.Error($"uninstall process failed, going back to installation state");
-                // The rollback restores Installed and InstallSession but leaves UninstallSession
-                // at Working.
+                // The rollback restores Installed or InstallSession, which share one oneof with
+                // UninstallSession, so the Working session goes with it.
                 RevertPcGameUninstalling();
                 _recorderLogger.LogInstantEventWithDescriptor(
                     BattlestarEventCode.GAME_UNINSTALL_FAILURE,
@@ -132,8 +132,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 return false;
             }
 
-            // Only UninstallSession changes here; Installed and InstallSession are left as they
-            // were.
+            // UninstallSession shares one oneof with Installed and InstallSession, so the game no
+            // longer counts as installed.
             this.SetPcGameUninstalled();
 
             _log.Info($"uninstall process completed successfully");

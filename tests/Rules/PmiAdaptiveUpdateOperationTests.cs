@@ -112,6 +112,17 @@ public sealed class PmiAdaptiveUpdateOperationTests
     }
 
     [Fact]
+    public async Task PatchDownload_WithoutTheClientFeatureFlags_IsTriedOnceThenFallsBackToFull()
+    {
+        _flags.Flags.PmiClientFeature = null;
+        _steps.Downloads[Patch] = new([(PpmStepStatus.Failure, new PpmCommandError { HttpError = new() { ErrorCode = 503 } })]);
+
+        Assert.True(await UpdateAsync());
+
+        Assert.Equal(["download " + Patch, "download " + Full, "install"], _steps.Calls.Where(c => c != "cleanup"));
+    }
+
+    [Fact]
     public async Task PatchThatFailsToApply_FallsBackToTheFullDownload()
     {
         _steps.Installs.Enqueue(PpmStepStatus.Failure);
