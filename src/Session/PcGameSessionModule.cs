@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading.Tasks;
@@ -150,7 +151,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                 {
                     Guid sessionId = Guid.NewGuid();
 
-                    var scope = Adopt(_pcGameSessionFactory.Create(
+                    IAdopted<IPcGameSessionScope>? scope = null;
+                    scope = Adopt(_pcGameSessionFactory.Create(
                         sessionId,
                         launchGameRequest,
                         recordDetails,
@@ -167,7 +169,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                                 PackageName = launchGameRequest.PackageName,
                                 Starting = new(),
                             },
-                            (_, _) => _scopeMap.TryRemove(packageName, out _))));
+                            // Removes only this session: after a stop, a relaunch may already
+                            // have mapped a new one under the same name.
+                            (_, _) => _scopeMap.TryRemove(KeyValuePair.Create(packageName, scope!)))));
                     _scopeMap.GetOrAdd(launchGameRequest.PackageName, scope);
                     launchGameTask = scope.Scope.LaunchGameAsync();
                 }

@@ -97,7 +97,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
 
                 if (launchGameResult != LaunchGameResult.Success)
                 {
-                    MarkLaunchFailed(PcSessionUtils.GetLaunchGameFailure(launchGameResult));
+                    var tokenFailureReason = PcSessionUtils.GetLaunchGameFailure(launchGameResult);
+                    MarkLaunchFailed(tokenFailureReason);
+                    _recorderLogger.LogInstantEventWithDescriptor(BattlestarEventCode.BssLaunchPcGameFailure,
+                        (long)tokenFailureReason, _recordDetails);
                     return launchGameResult;
                 }
 
@@ -316,8 +319,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                 IScopeInvalidationReason invalidationReason = FindInvalidationReason();
                 _log.Info($"session invalidated due to {invalidationReason}");
                 // A session that never reached Launched records nothing here; its failure was
-                // already logged on the launch path.
-                if (currentState.Launched != null)
+                // already logged on the launch path. The exit handler replaces Launched with
+                // Stopped, so the stopwatch, started when Launched was committed, tells.
+                if (_gameDurationStopwatch.IsRunning)
                 {
                     // A process exit counts as a material exit, tagged as a user stop when
                     // StopGameAsync ran first, with the elapsed time since commit in milliseconds

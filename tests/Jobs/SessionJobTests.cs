@@ -34,6 +34,13 @@ public class SessionJobTests
         await f.Do("stop com.t.alpha");
         await f.Next("com.t.alpha session: gone");
         await AppFixture.Until(() => f.Printed.Contains("com.t.alpha: stop: True"), "stop result");
+        await AppFixture.Until(() => f.DataFile("events.log").Contains("BssLaunchPcGameMaterialExit"), "exit recorded");
+
+        // Without its files no session token is issued: the launch fails and the failure is recorded.
+        Directory.Delete(Path.Combine(f.Games, "com.t.alpha"), true);
+        await f.Do("launch com.t.alpha");
+        await f.Next("com.t.alpha: launch: FailurePrepareLaunchRequestFailed");
+        await AppFixture.Until(() => f.DataFile("events.log").Contains("\"BssLaunchPcGameFailure\""), "launch failure recorded");
 
         await f.Do("launch com.t.beta");
         await f.Next("com.t.beta session: Launched");

@@ -1,13 +1,20 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Google.Hpe.Scoping;
 using Google.Hpe.Service.Accounts;
+using Google.Hpe.Service.V1;
+using Google.Hpe.Utils.SystemNative;
 using Google.Play.Games.Metrics;
+using Google.Play.Games.Observables;
 using Google.Play.Games.Service.GoogleDesktopServices.GameSession;
 using Google.Play.Games.Service.PcGameLibrary.Api;
 using Google.Play.Games.Service.PcGameLibrary.Api.Session;
 using Google.Play.Games.Service.PcGameLibrary.Impl.Session;
+using Google.Play.Games.Service.Recorder.API.MetricsAttribution;
+using Google.Play.Games.Service.Util.Processes;
 using Xunit;
 using Failure = Google.Hpe.Service.AppSession.LaunchPcGameFailureReasonWrapper.Types.LaunchPcGameFailureReason;
 
@@ -106,5 +113,63 @@ public sealed class SessionTokenResolverTests
             await ResolveAsync(unused, signedOut));
         Assert.Null(unused.Asked);
         Assert.Equal((long)SessionTokenRetrievalFailureReason.FailedToRetrieveAccount, Last.Descriptor);
+    }
+}
+
+public sealed class PcGameSessionModuleTests
+{
+    /// <summary>A session that ends only when the test ends it.</summary>
+    private sealed class FakeSession(MutableProtoObservable<PcGameSessionState> state) : Scope,
+        IPcGameSessionScope
+    {
+        public int Stops { get; private set; }
+        public IAsyncObservable<PcGameSessionState> PcGameSessionState => state;
+        public Task<LaunchGameResult> LaunchGameAsync() => Task.FromResult(LaunchGameResult.Success);
+
+        public Task StopGameAsync()
+        {
+            Stops++;
+            return Task.CompletedTask;
+        }
+
+        protected override void OnInvalidated() => state.ReturnControlToParent();
+    }
+
+    private sealed class FakeSessions : IPcGameSessionScope.IFactory, ISessionTokenResolver.IFactory
+    {
+        public List<FakeSession> Created { get; } = new();
+
+        public IPcGameSessionScope Create(Guid guid, LaunchGameRequest launchGameRequest, RecordDetails recordDetails,
+            IAccountController accountController, string executablePath, PmiPackageInfo pmiPackageInfo, string arguments,
+            MutableProtoObservable<PcGameSessionState> pcGameSessionState)
+        {
+            Created.Add(new FakeSession(pcGameSessionState));
+            return Created[^1];
+        }
+
+        public ISessionTokenResolver Create(Scoped<IAccountController> accountScope, string packageName,
+            SessionTokenSource source, PmiPackageInfo? pmiPackageInfo = null) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task AStoppedSessionThatEndsAfterARelaunch_LeavesTheNewSessionTracked()
+    {
+        var sessions = new FakeSessions();
+        var module = new PcGameSessionModule(new FakeRecorder(), new MetricsAttributionModule(System.IO.Path.GetTempPath()), sessions, sessions,
+            new FakeFlags(), new SimpleExecutableProcessWrapper.Factory(new JobObject()));
+        await module.ActivateAsync();
+        Task<LaunchGameResult> Launch() => module.LaunchGameAsync(new LaunchGameRequest { PackageName = "game" },
+            new RecordDetails(), new FakeAccount("a@example.com"), "/games/game/run", new PmiPackageInfo("/games/game", "", ""), "");
+
+        await Launch();
+        Assert.True(await module.StopGameAsync("game"));
+        await Launch();
+        sessions.Created[0].Invalidate(new AccountRemovedReason());
+        await sessions.Created[0].WaitForInvalidationAsync();
+
+        Assert.True(((IPcGameSessionModule)module).PcGameSessionModuleState.TryGetCurrentState(out var state)
+            && state.PcGameSessions.ContainsKey("game"));
+        Assert.True(await module.StopGameAsync("game"));
+        Assert.Equal(1, sessions.Created[1].Stops);
     }
 }

@@ -11,6 +11,9 @@ namespace Google.Play.Games.Observables
     public class MutableProtoObservable<T> : MutableObservable<T> where T : class, IMessage<T>
     {
         private int _returned;
+        // Which split child an entry created from an initial value belongs to: a later split of the
+        // same entry takes it over, and the earlier child no longer reads or writes it.
+        private readonly Dictionary<object, object> _entryOwners = new();
 
         public MutableProtoObservable(T initialState, bool logChanges = false) : base(initialState, logChanges)
         {
@@ -42,27 +45,43 @@ namespace Google.Play.Games.Observables
             (Func<T, IDictionary> map, object key) = ParseMapEntry(selector);
             lock (Core.Sync)
             {
+                object? owner = null;
                 if (initialState != null)
                 {
                     UpdateLocked(state => map(state)[key] = initialState);
+                    _entryOwners[key] = owner = new object();
                 }
                 else if (!map(GetCurrentState()).Contains(key))
                 {
                     throw new KeyNotFoundException($"No entry '{key}' to split from {typeof(T).Name}.");
                 }
-                return new MutableProtoObservable<TChild>(Core,
-                    () => Current is { } state && map(state) is var entries && entries.Contains(key) ? (TChild?)entries[key] : null,
-                    child => UpdateLocked(state =>
+                bool Owns()
+                {
+                    lock (Core.Sync)
                     {
-                        if (child == null)
+                        return owner == null || _entryOwners[key] == owner;
+                    }
+                }
+                return new MutableProtoObservable<TChild>(Core,
+                    () => Owns() && Current is { } state && map(state) is var entries && entries.Contains(key) ? (TChild?)entries[key] : null,
+                    child =>
+                    {
+                        if (!Owns())
                         {
-                            map(state).Remove(key);
+                            return;
                         }
-                        else
+                        UpdateLocked(state =>
                         {
-                            map(state)[key] = child;
-                        }
-                    }),
+                            if (child == null)
+                            {
+                                map(state).Remove(key);
+                            }
+                            else
+                            {
+                                map(state)[key] = child;
+                            }
+                        });
+                    },
                     removeOnNormalReturn: initialState != null,
                     final => onControlReturned(GetCurrentState(), final));
             }
