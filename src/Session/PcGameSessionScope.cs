@@ -315,12 +315,11 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
             // The wrapper's exit does not always propagate here, so the recorded
             // duration is an estimate.
             {
-                PcGameSessionState currentState = _pcGameSessionState.GetCurrentState();
                 IScopeInvalidationReason invalidationReason = FindInvalidationReason();
                 _log.Info($"session invalidated due to {invalidationReason}");
                 // A session that never reached Launched records nothing here; its failure was
                 // already logged on the launch path. The exit handler replaces Launched with
-                // Stopped, so the stopwatch, started when Launched was committed, tells.
+                // Stopped, so the stopwatch started at the Launched commit says whether it got there.
                 if (_gameDurationStopwatch.IsRunning)
                 {
                     // A process exit counts as a material exit, tagged as a user stop when
