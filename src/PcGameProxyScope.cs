@@ -76,7 +76,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             IAccountController accountController,
             MutableProtoObservable<PcGameState> pcGameState
         )
-            : base((string?)null)
+            : base(null)
         {
             _systemPcGameModule = Require.NotNull(systemPcGameModule);
             _gatewayClientModule = Require.NotNull(gatewayClientModule);

@@ -128,7 +128,7 @@ public sealed class SystemPcGameModule
         // check for running controller scopes
         if (_pmiControllerMap.TryGetValue(package.PackageName, out var state))
         {
-            _log.Info($"returning existing tracked scope for {package.ToString()}");
+            _log.Info($"returning existing tracked scope for {package}");
             return new PcGameControllerResult(
                 state.Scope.PcGameControllerScope, state.Scope.PcGameState);
         }

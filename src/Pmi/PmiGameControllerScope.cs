@@ -231,7 +231,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
         Invalidate<PcGameInstallationCanceledReason>();
         await WaitForInvalidationAsync();
         _recorderLogger.LogInstantEvent(
-            (int)BattlestarEventCode.GamePmiGameInstallationCanceledViaSignal,
+            BattlestarEventCode.GamePmiGameInstallationCanceledViaSignal,
             _recordDetails);
         return true;
       }
@@ -299,14 +299,14 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       // checked before any event is logged.
       Check.True(CanResolve<IPcGameSessionModule, BssStages.Visible>(_pcGameSessionModuleResolvable));
 
-      _recorderLogger.LogInstantEvent((int)BattlestarEventCode.GamePmiLaunchInvoked, _recordDetails);
+      _recorderLogger.LogInstantEvent(BattlestarEventCode.GamePmiLaunchInvoked, _recordDetails);
 
       PcGameState pcGameStateSnapshot = _pcGameState.GetCurrentState();
       if (!pcGameStateSnapshot.IsInstallComplete)
       {
         _log.Warn($"install not yet complete; cannot launch");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiGameLaunchFailed,
+            BattlestarEventCode.GamePmiGameLaunchFailed,
             (int)PcSessionUtils.LaunchGameFailure.InstallNotCompleteFailure,
             _recordDetails);
         // Both incomplete install and incomplete update report FileNotFound, each with its own
@@ -318,7 +318,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       {
         _log.Warn($"update not yet complete; cannot launch");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiGameLaunchFailed,
+            BattlestarEventCode.GamePmiGameLaunchFailed,
             (int)PcSessionUtils.LaunchGameFailure.UpdateNotCompleteFailure,
             _recordDetails);
         return LaunchGameResult.FileNotFound;
@@ -330,7 +330,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       {
         _log.Error($"finalize failed, not launching");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiGameLaunchFailed,
+            BattlestarEventCode.GamePmiGameLaunchFailed,
             (int)PcSessionUtils.LaunchGameFailure.FinalizeFailure,
             _recordDetails);
         Invalidate(new PcGameInstallationFailedReason.FinalizeCommandFailedReason());
@@ -345,7 +345,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       {
         _log.Error($"Failed to launch because the game is not marked installed after finalize.");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiGameLaunchFailed,
+            BattlestarEventCode.GamePmiGameLaunchFailed,
             (int)PcSessionUtils.LaunchGameFailure.FinalizeFailure,
             _recordDetails);
         return LaunchGameResult.FileNotFound;
@@ -365,7 +365,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       {
         _log.Error($"failed to launch game due to {result}");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiGameLaunchFailed,
+            BattlestarEventCode.GamePmiGameLaunchFailed,
             (int)PcSessionUtils.GetLaunchGameFailure(result),
             _recordDetails);
         return result;
@@ -374,7 +374,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
       // The last-launched time is only recorded after a successful launch.
       UpdateLastLaunchedTimestamp();
 
-      _recorderLogger.LogInstantEvent((int)BattlestarEventCode.GamePmiGameLaunched, _recordDetails);
+      _recorderLogger.LogInstantEvent(BattlestarEventCode.GamePmiGameLaunched, _recordDetails);
       return LaunchGameResult.StatusOk;
     }
 
@@ -428,14 +428,14 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
 
     async Task<bool> IPcGameController.UninstallGameAsync()
     {
-      _recorderLogger.LogInstantEvent((int)BattlestarEventCode.GamePmiUninstallInvoked, _recordDetails);
+      _recorderLogger.LogInstantEvent(BattlestarEventCode.GamePmiUninstallInvoked, _recordDetails);
       // Uninstall is refused while a game session for this package is running. The error dialog is
       // shown without awaiting it.
       if (await IsSessionRunningAsync())
       {
         _log.Warn($"session running, cannot uninstall");
         _recorderLogger.LogInstantEventWithDescriptor(
-            (int)BattlestarEventCode.GamePmiUninstallFailed,
+            BattlestarEventCode.GamePmiUninstallFailed,
             (long)UninstallPcGameFailure.UninstallErrorDialog_SessionRunning,
             _recordDetails);
         _libraryDialogService.ShowUninstallErrorDialogAsync(_pcGameState.GetCurrentState().Title);
@@ -489,7 +489,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
         _recordDetails.PackageDetails.VersionString = info.Value.PmiInfo.Value.VersionName;
         _recordDetails.PackageDetails.VersionCode = (int)info.Value.PmiInfo.Value.VersionCode;
         _recorderLogger.LogInstantEventWithMetric(
-          (int)BattlestarEventCode.GamePmiMetadataUpdated,
+          BattlestarEventCode.GamePmiMetadataUpdated,
           _pcGameState.GetCurrentState().UpdateSession?.UpdateInstallSession?.OperationDurationMs ??
           _pcGameState.GetCurrentState().Installed?.InstallationMetrics?.OperationDurationMs ?? 0,
           _recordDetails);
@@ -562,7 +562,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
           if (pcGameState.IsInstalling)
           {
             _recorderLogger.LogInstantEventWithMetric(
-                (int)BattlestarEventCode.GamePmiGameInstalationFailure,
+                BattlestarEventCode.GamePmiGameInstalationFailure,
                 _clock.UtcNow.ToUnixTimeMilliseconds() - pcGameState.InstallSession.StartedTimestampMs,
                 _recordDetails);
           }

@@ -57,7 +57,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
 
             // Library root and package name are captured once when the step is built; later state
             // changes do not affect the command.
-            PcGameState currentState = ((Google.Play.Games.Observables.MutableObservable<Google.Play.Games.Service.PcGameLibrary.Api.PcGameState>)pcGameState).GetCurrentState();
+            PcGameState currentState = pcGameState.GetCurrentState();
             _libraryRoot = currentState.LibraryRoot;
             _packageName = currentState.PackageName;
         }
@@ -129,7 +129,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
             ResetInstallProgress();
 
             PcGameInstallSession? sessionBeforeInstall = GetActiveInstallSession(
-                ((Google.Play.Games.Observables.MutableObservable<Google.Play.Games.Service.PcGameLibrary.Api.PcGameState>)_pcGameState).GetCurrentState());
+                _pcGameState.GetCurrentState());
             // Earlier durations are kept so that resuming a session adds to its totals instead of
             // replacing them.
             long previousSessionDuration = sessionBeforeInstall?.OperationDurationMs ?? 0;

@@ -40,8 +40,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
 
         public async Task<bool> ExecuteAsync()
         {
-            PcGameState currentState = ((Google.Play.Games.Observables.MutableObservable<Google.Play.Games.Service.PcGameLibrary.Api.PcGameState>)_pcGameState)
-                .GetCurrentState();
+            PcGameState currentState = _pcGameState.GetCurrentState();
 
             // A finished, successful install session counts as installed even when Installed has
             // not been set.
@@ -60,7 +59,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 // The dialog task is not awaited, so the method returns without waiting for the
                 // user to close it.
                 _dialogService.ShowUninstallErrorDialogAsync(
-                    ((Google.Play.Games.Observables.MutableObservable<Google.Play.Games.Service.PcGameLibrary.Api.PcGameState>)_pcGameState).GetCurrentState().Title,
+                    _pcGameState.GetCurrentState().Title,
                     false);
                 return false;
             }
@@ -79,7 +78,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                 LibraryRoot = currentState.LibraryRoot,
                 PackageName = currentState.PackageName,
                 Version = currentState.VersionName,
-                RunUninstallOperations = installed != null ? true : false
+                RunUninstallOperations = installed != null
             };
 
             // PMI package manager command request.
@@ -127,7 +126,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                     1,
                     _recordDetails);
                 _dialogService.ShowUninstallErrorDialogAsync(
-                    ((Google.Play.Games.Observables.MutableObservable<Google.Play.Games.Service.PcGameLibrary.Api.PcGameState>)_pcGameState).GetCurrentState().Title,
+                    _pcGameState.GetCurrentState().Title,
                     true);
                 return false;
             }

@@ -88,7 +88,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                     arguments += " --g_session_token=" + sessionToken;
                 }
 
-                ((WindowedProcessWrapper)_simpleExecutableProcessWrapperFactory.Create(gameLauncherDetails.ExecutablePath, arguments, requiresElevation)).StartOrResume();
+                _simpleExecutableProcessWrapperFactory.Create(gameLauncherDetails.ExecutablePath, arguments, requiresElevation).StartOrResume();
             
                 _log.Info($"({packageName}): Recording BssLaunchPcGameSuccess");
                 // The client state is regenerated for the success metric, so the success event
