@@ -105,10 +105,8 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             _systemPcGameModuleController =
                 await AddGuardiansAsync<ISystemPcGameController>(_systemPcGameModule.Controller);
 
-            var pcGameControllerResult =
-                _systemPcGameModuleController.GetPcGameController(_packageName);
             (_systemPcGameControllerScope, var pcGameState) =
-                pcGameControllerResult;
+                _systemPcGameModuleController.GetPcGameController(_packageName);
             // An invalidated scope here means the package has no device-side game yet (not
             // installed). The device controller then stays null until InstallInternalAsync creates
             // one.

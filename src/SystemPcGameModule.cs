@@ -47,9 +47,8 @@ public sealed class SystemPcGameModule
         IStatePersister statePersister,
         IPcGameLibraryStorage pcGameSystemStorage)
     {
-        var module = new SystemPcGameModule(factory, ppmProcessControllerFactory,
+        return new SystemPcGameModule(factory, ppmProcessControllerFactory,
             battlestarEnvironment, driveInfoModule, statePersister, pcGameSystemStorage);
-        return module;
     }
 
     public SystemPcGameModule(

@@ -201,7 +201,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                     // The session is cleared before cleanup runs. The cleanup result is not
                     // checked, so a failed cleanup still reports the update as done.
                     ClearUpdateSession();
-                    Boolean success = await _cleanupStepFactory.Create(
+                    await _cleanupStepFactory.Create(
                         _executor, _pcGameState).ExecuteAsync();
                     return true;
                 
@@ -298,12 +298,11 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
         private async Task<UpdateFlowResult> TryUpdateWithPatchAsync(
             WpkDeliveryInfo.PmiWpkDeliveryInfo pmiInfo, GameMetadata gameMetadata)
         {
-            if (pmiInfo.PatchDownloadInfo is not { } patchInfo)
+            if (pmiInfo.PatchDownloadInfo is not { } patchDownloadInfo)
             {
                 _log.Info($"No delta patch available for {_packageName}.");
                 return UpdateFlowResult.PatchUnavailableOrCorrupted;
             }
-            PatchWpkDownloadInfo patchDownloadInfo = patchInfo;
             if (string.IsNullOrEmpty(patchDownloadInfo.DownloadUrl?.AbsoluteUri))
             {
                 _log.Warn($"Patch data for {_packageName} is invalid; skipping patch attempt");

@@ -520,9 +520,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
     /// </summary>
     protected override async Task OnActivatingAsync()
     {
-      IPhenotypeFlagsController phenotypeFlagsController =
-        await AddGuardiansAsync(_phenotypeModule.FlagsController);
-      _phenotypeFlagsController = phenotypeFlagsController;
+      _phenotypeFlagsController = await AddGuardiansAsync(_phenotypeModule.FlagsController);
     }
 
     protected override async Task OnInvalidatedAsync(Task dependentInvalidationTask)

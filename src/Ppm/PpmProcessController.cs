@@ -251,8 +251,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
         {
             // The flags controller obtained here is used by StartElevated. ExecutePpmCommand with
             // runElevated=true relies on activation having finished first.
-            var controller = await AddGuardiansAsync(_phenotypeModule.FlagsController);
-            _phenotypeFlagsController = controller;
+            _phenotypeFlagsController = await AddGuardiansAsync(_phenotypeModule.FlagsController);
         }
 
         private void ProcessMetricsForPpmExit()
@@ -369,10 +368,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
             
             // This event is logged separately from PPM_STARTED, so a start that succeeded can be
             // told apart from a command that was actually sent.
-            var recordDetails = _ppmRecordDetailsProvider.GetCommandAttemptDetails(_currentRequest, runElevated);
             _recorderModule.GlobalRecorderLogger.LogInstantEvent(
                 BattlestarEventCode.BSEVENT_PMI_PPM_COMMAND_SEND_ATTEMPTED,
-                recordDetails);
+                _ppmRecordDetailsProvider.GetCommandAttemptDetails(_currentRequest, runElevated));
             // The reply to the command request is ignored. The helper confirms the command
             // separately, through PpmCommandReceiptMethod.
             _processWrapper.IpcDispatcher.Request<PpmCommandRequest, EmptyResponse>(

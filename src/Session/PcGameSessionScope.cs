@@ -132,10 +132,9 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
             {
                 _log.Warn($"game launch failed: {ex:full}");
 
-                LaunchPcGameFailureReasonWrapper.Types.LaunchPcGameFailureReason launchGameFailureReason;
                 // A Win32Exception carries a native error code that maps to a specific failure
                 // reason; every other exception is Unspecified.
-                launchGameFailureReason = 
+                var launchGameFailureReason = 
                     (ex is Win32Exception win32Exception) ? 
                     PcSessionUtils.GetLaunchGameFailureFromWin32Error(win32Exception.NativeErrorCode) : LaunchPcGameFailureReasonWrapper.Types.LaunchPcGameFailureReason.Unspecified;
                 MarkLaunchFailed(launchGameFailureReason);
