@@ -125,9 +125,9 @@ public sealed class PcGameLibraryModule :
             var succeeded = await WhenActive(Controller)
                 .AsyncReturn(async (moduleController, _) =>
                     await WhenActive(moduleController.GetPcGameLibrary(libraryId))
-                        .AsyncReturn(async (pcglc, _) =>
-                            await WhenActive(pcglc.GetPcGameControllerScope(packageName))
-                                .AsyncReturn((pcgc, _) => pcgc.UninstallGameAsync())));
+                        .AsyncReturn(async (libraryController, _) =>
+                            await WhenActive(libraryController.GetPcGameControllerScope(packageName))
+                                .AsyncReturn((gameController, _) => gameController.UninstallGameAsync())));
 
             if (succeeded)
             {

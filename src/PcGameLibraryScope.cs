@@ -141,10 +141,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             }
 
             string packageName = installPcGameRequest.PackageName;
-            if (_scopeMap.TryGetValue(packageName, out var packageNameScope))
+            if (_scopeMap.TryGetValue(packageName, out var existingScope))
             {
                 _log.Info($"returning existing game scope for {packageName}");
-                return packageNameScope.Scope.Controller;
+                return existingScope.Scope.Controller;
             }
 
             // The lock-free lookup above is a fast path. It is repeated under the lock because
@@ -153,10 +153,10 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             // second scope.
             using (Lock.On(_pcGameLibraryState.SyncRoot))
             {
-                if (_scopeMap.TryGetValue(packageName, out var packageNameScope2))
+                if (_scopeMap.TryGetValue(packageName, out var addedScope))
                 {
                     _log.Info($"not adding a new scope; returning existing one for {packageName}");
-                    return packageNameScope2.Scope.Controller;
+                    return addedScope.Scope.Controller;
                 }
 
                 // The state entry must exist before the scope is created. AddPcGameScope splits
@@ -479,18 +479,18 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
 
             // Only Pmi games are candidates for eviction. For example, if the entitled packages
             // are {a, b} and the local Pmi games are {a, c}, only c is evicted.
-            var localPmiPackages = _pcGameLibraryState.GetCurrentState().PcGames
+            var unentitledPmiPackages = _pcGameLibraryState.GetCurrentState().PcGames
                 .Where(kvp => kvp.Value.PcGameType == PcGameType.Pmi && !entitledPackages.Contains(kvp.Key))
                 .Select(kvp => kvp.Key)
                 .ToList();
 
-            if (localPmiPackages.Count > 0)
+            if (unentitledPmiPackages.Count > 0)
             {
-                _log.Info($"Found {localPmiPackages.Count} unentitled",
+                _log.Info($"Found {unentitledPmiPackages.Count} unentitled",
                     $"local packages for library {PcGameLibraryId}. Evicting.");
 
                 foreach ((string packageName, IAdopted<IPcGameProxyScope> gameScope)
-                    in GetScopesToInvalidate(localPmiPackages))
+                    in GetScopesToInvalidate(unentitledPmiPackages))
                 {
                     _log.Info($"Invalidating unentitled package proxy scope: {packageName}");
                     // Eviction works by invalidating the game's scope with a not-entitled reason.

@@ -105,7 +105,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             _systemPcGameModuleController =
                 await AddGuardiansAsync<ISystemPcGameController>(_systemPcGameModule.Controller);
 
-            (_systemPcGameControllerScope, var pcGameState) =
+            (_systemPcGameControllerScope, var systemState) =
                 _systemPcGameModuleController.GetPcGameController(_packageName);
             // An invalidated scope here means the package has no device-side game yet (not
             // installed). The device controller then stays null until InstallInternalAsync creates
@@ -114,7 +114,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             {
                 // Not awaited on purpose: it loops over every state change until this scope is
                 // invalidated, so awaiting it would keep activation from ever completing.
-                ObserveDevicePcGameStateAsync(pcGameState);
+                ObserveDevicePcGameStateAsync(systemState);
                 _devicePcGameController =
                     await AddGuardiansAsync<IPcGameController>(
                         _systemPcGameControllerScope);
@@ -410,19 +410,19 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             // reason.
             if (wpkDeliveryInfo.Value.PmiInfo is not { } pmiWpkDeliveryInfo)
             {
-                var getGameInstallFailureReason = InstallGameFailureReason.WpkDeliveryInfo;
+                var installFailureReason = InstallGameFailureReason.WpkDeliveryInfo;
                 RecordDetails recordDetails = GetRecordDetails();
                 if (wpkDeliveryInfo.Value.WpkErrorInfo is { } wpkDeliveryErrorInfo)
                 {
                     recordDetails.GatewayRpcErrorDetails = wpkDeliveryErrorInfo.GetGatewayErrorDetails();
-                    getGameInstallFailureReason = wpkDeliveryErrorInfo.RpcErrorCode is not null
+                    installFailureReason = wpkDeliveryErrorInfo.RpcErrorCode is not null
                         ? InstallGameFailureReason.GetWpkDeliveryRpcFailure
                         : InstallGameFailureReason.GetWpkDeliveryUnexpectedFailure;
                 }
 
                 _recorderLogger.LogInstantEventWithDescriptor(
                     BattlestarEventCode.GetGameInstallFailure,
-                    (long)getGameInstallFailureReason,
+                    (long)installFailureReason,
                     recordDetails);
                 return InstallResult.GetWpkDeliveryInvalidDetails;
             }
@@ -631,12 +631,12 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
             if (wpkDeliveryInfo.Value.PmiInfo is not { } pmiWpkDeliveryInfo)
             {
                 _log.Error($"update failed; wpk details did not have PMI details");
-                var getGameUpdateFailureReason = UpdateGameFailureReason.WpkDeliveryInfo;
+                var updateFailureReason = UpdateGameFailureReason.WpkDeliveryInfo;
                 RecordDetails recordDetails = GetRecordDetails();
                 if (wpkDeliveryInfo.Value.WpkErrorInfo is { } wpkDeliveryErrorInfo)
                 {
                     recordDetails.GatewayRpcErrorDetails = wpkDeliveryErrorInfo.GetGatewayErrorDetails();
-                    getGameUpdateFailureReason = wpkDeliveryErrorInfo.RpcErrorCode is not null
+                    updateFailureReason = wpkDeliveryErrorInfo.RpcErrorCode is not null
                         ? UpdateGameFailureReason.
                             GetWpkDeliveryRpcFailure
                         : UpdateGameFailureReason.
@@ -645,7 +645,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl
 
                 _recorderLogger.LogInstantEventWithDescriptor(
                     BattlestarEventCode.GetGameUpdateFailure,
-                    (long)getGameUpdateFailureReason,
+                    (long)updateFailureReason,
                     recordDetails);
                 return false;
             }

@@ -74,18 +74,18 @@ public sealed class SystemPcGameModule
             // The loaded state is committed before any scope is built, because AddScope reads each
             // game's entry from this state by package name.
             _systemPcGameModuleState.Commit(loadState);
-            var gameLibraryKeys = loadState.PcGameStates.Values
+            var packages = loadState.PcGameStates.Values
                 .Select(game => new Package(game.PackageName, game.PcGameType, game.VersionName,
                     game.VersionCode));
 
-            foreach (var game in gameLibraryKeys)
+            foreach (var package in packages)
             {
                 // Only finished installs get a controller at startup; entries for unfinished
                 // installs stay in the state and are picked up again when CreatePcGameController
                 // is called for that package.
-                if (loadState.PcGameStates[game.PackageName].IsInstallComplete)
+                if (loadState.PcGameStates[package.PackageName].IsInstallComplete)
                 {
-                    AddScope(game);
+                    AddScope(package);
                 }
             }
 
@@ -125,11 +125,11 @@ public sealed class SystemPcGameModule
         using var guard = Lock.On(_systemPcGameModuleState.SyncRoot);
 
         // check for running controller scopes
-        if (_pmiControllerMap.TryGetValue(package.PackageName, out var state))
+        if (_pmiControllerMap.TryGetValue(package.PackageName, out var entry))
         {
             _log.Info($"returning existing tracked scope for {package}");
             return new PcGameControllerResult(
-                state.Scope.PcGameControllerScope, state.Scope.PcGameState);
+                entry.Scope.PcGameControllerScope, entry.Scope.PcGameState);
         }
 
         // then check for stored state (only for pmi types)

@@ -210,7 +210,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Pmi
                     _log.Warn($"update {result}; resuming is possible.");
                     // The session is kept on purpose so that a later ExecuteInternalAsync can read
                     // its download type and resume.
-                    return false; // Session state remains in PCGState.
+                    return false; // Session state remains in PcGameState.
                 
                 // These cases should be handled *inside* this method
                 // by falling back or handling the failure before returning.

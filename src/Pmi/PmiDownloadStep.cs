@@ -148,7 +148,7 @@ public sealed class PmiDownloadStep
             }
         };
 
-        var (status, result, error) = await _executor.ExecuteStepAsync<DownloadStatusState>(
+        var (status, _, error) = await _executor.ExecuteStepAsync<DownloadStatusState>(
             "download", request,
             state => state.DownloadCommandState?.DownloadStatusState,
             state =>
@@ -179,10 +179,10 @@ public sealed class PmiDownloadStep
         // progress callback, not tracked locally.
         if (status == PpmStepStatus.Success)
         {
-            var state2 = _pcGameState.GetCurrentState();
+            var currentState = _pcGameState.GetCurrentState();
             var session = _updating
-                ? state2.UpdateSession?.UpdateInstallSession
-                : state2.InstallSession;
+                ? currentState.UpdateSession?.UpdateInstallSession
+                : currentState.InstallSession;
             _log.Info($"Download step completed in {session?.DownloadDurationMs} ms.");
         }
 
@@ -201,7 +201,7 @@ public sealed class PmiDownloadStep
                 : gameState.InstallSession!;
             // Recorded on every report, including Downloaded, before the calculator is reset for
             // any later use.
-            var result = _speedCalculator.RecordProgress(finishedBytes, _downloadSize);
+            var speed = _speedCalculator.RecordProgress(finishedBytes, _downloadSize);
 
             switch (downloadStatus)
             {
@@ -214,11 +214,11 @@ public sealed class PmiDownloadStep
                         {
                             SpeedMetrics = new DownloadSpeedMetrics()
                             {
-                                LatestRecordedBytesPerSecond = result.SpeedBytesPerSec
+                                LatestRecordedBytesPerSecond = speed.SpeedBytesPerSec
                             },
                             BytesDownloaded = finishedBytes,
                             BytesTotal = _downloadSize,
-                            EtaSeconds = result.EtaSeconds
+                            EtaSeconds = speed.EtaSeconds
                         }
                     };
                     break;

@@ -289,10 +289,10 @@ public sealed class PmiUpdateOperation : IPmiOperation<bool>
     {
         // Disposing the mutation commits the change; with no session there is nothing to clear, so
         // the commit is skipped.
-        using var _ = _pcGameState.Mutate(out var state);
+        using var mutation = _pcGameState.Mutate(out var state);
         if (state.UpdateSession == null)
         {
-            _.SetShouldCommit(false);
+            mutation.SetShouldCommit(false);
             return;
         }
 

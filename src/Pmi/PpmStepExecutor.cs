@@ -41,8 +41,8 @@ internal sealed class PpmStepExecutor : ScopeHosted, IPpmStepExecutor
         // changes; null selections and null results keep it waiting.
         async Task<TState> StateTaskFactory(IAdopted<PpmProcessController> controller, CancellationToken ct)
         {
-            var stateScope = controller.Scope.PpmProcessState;
-            await foreach (TState state in stateScope.AllChangesOfAsync(stateSelector, ct))
+            var processState = controller.Scope.PpmProcessState;
+            await foreach (TState state in processState.AllChangesOfAsync(stateSelector, ct))
             {
                 if (state == null)
                 {
@@ -142,11 +142,11 @@ internal sealed class PpmStepExecutor : ScopeHosted, IPpmStepExecutor
                     break;
                 }
 
-                case PpmProcessExitErrorReason fi:
+                case PpmProcessExitErrorReason exitError:
                 {
-                    var commandError = fi.PpmCommandError;
+                    var commandError = exitError.PpmCommandError;
                     _log.Error(
-                        $"failed {stepName}, ppm exited with exit code {fi.ExitCode}",
+                        $"failed {stepName}, ppm exited with exit code {exitError.ExitCode}",
                         $"error {commandError}");
                     return (PpmStepStatus.Failure, default, commandError);
                 }

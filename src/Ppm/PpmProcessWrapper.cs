@@ -46,7 +46,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
     /// </summary>
     private readonly System.Guid _guid = System.Guid.NewGuid();
     private readonly IKernel32NativeMethods _kernel32NativeMethods;
-    private readonly string _logsFileName;
+    private readonly string _logFilePath;
     private readonly string _bssPath;
     public IIpcDispatcher<PackageManagerDatagram> IpcDispatcher { get; private set; }
     private readonly StringBuilder _processOutput = new StringBuilder();
@@ -69,7 +69,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
       _kernel32NativeMethods = Require.NotNull(kernel32NativeMethods);
       // With DefaultLogDir "C:\Logs" this yields a path like "C:\Logs\PpmLogs\Ppm-<guid>.log", one
       // file per wrapper instance.
-      _logsFileName = Path.Combine(battlestarEnvironment.DefaultLogDir, PpmLogsDirectoryName,
+      _logFilePath = Path.Combine(battlestarEnvironment.DefaultLogDir, PpmLogsDirectoryName,
           $"Ppm-{_guid}.log");
       _bssPath = battlestarEnvironment.ServiceExeDir;
       // Bounds how long the base class waits for exit after EndProcessGracefully returns true.
@@ -122,23 +122,23 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
         // connect.
         Task.Run(async () => {
           // Start timeout after PPM has had time to start.
-          using var timoutCts = new CancellationTokenSource(TimeSpan.FromMilliseconds(HandshakeConnectionTimeoutMs));
+          using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMilliseconds(HandshakeConnectionTimeoutMs));
           try {
             _log.Info($"Waiting for PPM to connect.");
-            await pipeStream.WaitForConnectionAsync(timoutCts.Token);
+            await pipeStream.WaitForConnectionAsync(timeoutCts.Token);
             _log.Info("Verifying peer process identity...");
             // Runs after the connection but before the handshake, so no IPC traffic is exchanged
             // with a peer whose PID does not match the launched process.
             VerifyClientProcess(pipeStream);
             _log.Info($"PPM verified (PID: {Process.Id}).");
             _log.Info($"Starting PPM handshake.");
-            await IpcDispatcher.StartHandshakeAsync(timoutCts.Token);
+            await IpcDispatcher.StartHandshakeAsync(timeoutCts.Token);
             _log.Info($"PPM handshake complete.");
           } catch (Exception e) {
             _log.Error($"Failed to connect to PPM process: {e:full}");
             Exit();
           } finally {
-            timoutCts.Cancel();
+            timeoutCts.Cancel();
           }
         });
       }
@@ -237,7 +237,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Ppm
     }
 
     public string GetPpmLogPath() {
-      return _logsFileName;
+      return _logFilePath;
     }
 
     public bool IsProcessRunning() {

@@ -138,14 +138,14 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
             // lock, so a slow launch never holds it.
             using (Lock.On(_scopeMap))
             {
-                if (_scopeMap.TryGetValue(launchGameRequest.PackageName, out var scopeWithAccount))
+                if (_scopeMap.TryGetValue(launchGameRequest.PackageName, out var existingScope))
                 {
                     _log.Info($"using existing scope to launch the game.");
                     _recorderLogger.LogInstantEvent(BattlestarEventCode.BssDedupePcStartGameSuccess, recordDetails);
                     // A launch request for a package that already has a session goes to that
                     // session. The new request's account, path and arguments are not used, and a
                     // dedupe success event is recorded.
-                    launchGameTask = scopeWithAccount.Scope.LaunchGameAsync();
+                    launchGameTask = existingScope.Scope.LaunchGameAsync();
                 }
                 else
                 {
@@ -183,14 +183,14 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
             // Removal is the first step, so a concurrent launch after this point starts a new
             // session rather than reusing the one being stopped. A second stop for the same
             // package returns false.
-            if (!_scopeMap.TryRemove(packageName, out var value))
+            if (!_scopeMap.TryRemove(packageName, out var sessionScope))
             {
                 _log.Info($"No game session found for {packageName}");
                 return false;
             }
 
             _log.Info($"Stopping game session for {packageName}");
-            await value.Scope.StopGameAsync();
+            await sessionScope.Scope.StopGameAsync();
             return true;
         }
 

@@ -19,8 +19,6 @@ using Google.Hpe.Service.Accounts;
 using Google.Play.Games.Logging;
 using SimpleExecutableProcessWrapper = Google.Play.Games.Service.Util.Processes.SimpleExecutableProcessWrapper;
 using PcGameStoppedReason = Google.Play.Games.Service.PcGameLibrary.Api.Stopped.Types.PcGameStoppedReason;
-using BssStartPcGameReportedFailureReason = Google.Hpe.Service.AppSession.LaunchPcGameFailureReasonWrapper;
-using _ = Google.Hpe.Utils.Require;
 
 namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
 {
@@ -33,7 +31,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
         private readonly IRecorderLogger _recorderLogger;
         private readonly IMetricsAttributionModule _metricsAttributionModule;
         private readonly SimpleExecutableProcessWrapper.Factory _simpleExecutableProcessWrapperFactory;
-        private readonly Guid _guid;
+        private readonly Guid _sessionId;
         private readonly LaunchGameRequest _launchGameRequest;
         private readonly string _executablePath;
         private readonly string _arguments;
@@ -65,17 +63,17 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
         {
             _log.Debug($"Creating PcGameSessionScope.");
 
-            _metricsAttributionModule = _.NotNull(metricsAttributionModule);
-            _simpleExecutableProcessWrapperFactory = _.NotNull(simpleExecutableProcessWrapperFactory);
-            _launchGameRequest = _.NotNull(launchGameRequest);
-            _guid = guid;
-            _pcGameSessionState = _.NotNull(pcGameSessionState);
-            _executablePath = _.NotEmpty(executablePath);
+            _metricsAttributionModule = Require.NotNull(metricsAttributionModule);
+            _simpleExecutableProcessWrapperFactory = Require.NotNull(simpleExecutableProcessWrapperFactory);
+            _launchGameRequest = Require.NotNull(launchGameRequest);
+            _sessionId = guid;
+            _pcGameSessionState = Require.NotNull(pcGameSessionState);
+            _executablePath = Require.NotEmpty(executablePath);
             _arguments = arguments;
-            _recordDetails = _.NotNull(recordDetails);
-            _.NotNull(accountController);
-            _recorderLogger = _.NotNull(recorderModule).GetAccountRecorderLogger(accountController);
-            var sessionTokenResolver = Host(_.NotNull(sessionTokenResolverFactory).Create(
+            _recordDetails = Require.NotNull(recordDetails);
+            Require.NotNull(accountController);
+            _recorderLogger = Require.NotNull(recorderModule).GetAccountRecorderLogger(accountController);
+            var sessionTokenResolver = Host(Require.NotNull(sessionTokenResolverFactory).Create(
                 accountsModule.GetAccountScope(accountController.Email),
                 _launchGameRequest.PackageName,
                 SessionTokenSource.LaunchManager,
@@ -192,7 +190,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
                         _metricsAttributionModule.GenerateClientStateDetailsAndSetFirstTimeField(
                             FirstTimeMetric.Launch,
                             setMetric: true),
-                        _guid
+                        _sessionId
                     );
 
                     _recorderLogger.LogInstantEvent(
@@ -200,12 +198,12 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
 
                     // The session token is passed as a single command-line switch; when extra
                     // arguments exist they come first, e.g. "-a -b --g_session_token=T".
-                    var castedSessionToken = $"--g_session_token={sessionToken}";
+                    var sessionTokenArgument = $"--g_session_token={sessionToken}";
 
-                    var gameArgs = castedSessionToken;
+                    var gameArgs = sessionTokenArgument;
                     if (!string.IsNullOrEmpty(_arguments))
                     {
-                        gameArgs = _arguments + " " + castedSessionToken;
+                        gameArgs = _arguments + " " + sessionTokenArgument;
                     }
 
                     _wrapper = _simpleExecutableProcessWrapperFactory.Create(_executablePath, gameArgs, false);
@@ -299,7 +297,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
         /// Marks the state Stopped and invalidates with the given reason; the failure event itself
         /// is recorded by the callers or by OnInvalidatedAsync.
         /// </summary>
-        private void MarkLaunchFailed(BssStartPcGameReportedFailureReason.Types.LaunchPcGameFailureReason reason)
+        private void MarkLaunchFailed(LaunchPcGameFailureReasonWrapper.Types.LaunchPcGameFailureReason reason)
         {
             using (_pcGameSessionState.Mutate(out var state))
             {
@@ -400,7 +398,7 @@ namespace Google.Play.Games.Service.PcGameLibrary.Impl.Session
         /// <summary>
         /// Carries the launch failure reason into OnInvalidatedAsync for the failure event.
         /// </summary>
-        internal record LauncherFailedInvalidationReason(BssStartPcGameReportedFailureReason.Types.LaunchPcGameFailureReason Reason) : IScopeInvalidationReason;
+        internal record LauncherFailedInvalidationReason(LaunchPcGameFailureReasonWrapper.Types.LaunchPcGameFailureReason Reason) : IScopeInvalidationReason;
 
         public class Factory : IPcGameSessionScope.IFactory
         {
