@@ -187,8 +187,7 @@ internal sealed class PpmStepExecutor : ScopeHosted, IPpmStepExecutor
                 var reason = HostScope.FindInvalidationReason();
                 switch (reason)
                 {
-                    // Matched by the reason's ToString text rather than by type.
-                    case var r when r?.ToString() == "AppShutdownReason":
+                    case AppShutdownReason:
                     {
                         _log.Info($"interrupted during {stepName} process");
                         return (PpmStepStatus.Interrupted, default, null);
